@@ -142,8 +142,7 @@ namespace AddPrinter
                 else
                 {
                     runCommand(filePath, "-d \"" + this.PortPath + "\"");
-                    runCommand(filePath, "-a \"" + this.PortPath + "\"");
-                    success = true;
+                    success = runCommand(filePath, "-a \"" + this.PortPath + "\"");
                 }
             }
             catch (Exception ex)
@@ -174,6 +173,7 @@ namespace AddPrinter
                         break;
                     }
                 }
+                stm.Close();
             }
             catch (Exception ex)
             {
@@ -200,6 +200,7 @@ namespace AddPrinter
                 pProcess.WaitForExit(300000); //Give it 5 Minutes.
                 int exitCode = pProcess.ExitCode;
                 TimeSpan duration = pProcess.ExitTime.Subtract(pProcess.StartTime);
+                pProcess.Close();
 
                 EventLog.WriteEntry(sSource, "Executed: " + executable + " Command: " + command
                     + " Exit Code: " + exitCode + "Duration: " + duration);
@@ -210,6 +211,7 @@ namespace AddPrinter
             }
             catch (Exception ex)
             {
+                EventLog.WriteEntry(sSource, "Error executing " + executable + " Message: " + ex.Message);
             }
             return success;
         }
@@ -227,7 +229,14 @@ namespace AddPrinter
             }
 
             if (!bSource)
-                EventLog.CreateEventSource(sSource, sLog);
+            {
+                try
+                {
+                    EventLog.CreateEventSource(sSource, sLog);
+                }
+                catch (System.Security.SecurityException)
+                { }
+            }
         }
 
         #region Uninstall Previous
@@ -294,10 +303,11 @@ namespace AddPrinter
 
                 if (printerNames != null && printerNames.Length > 0)
                 {
+                    success = true;
                     for (int i = 0; i < printerNames.Length; i++)
                     {
                         EventLog.WriteEntry(sSource, "Attempting to delete Printer: " + printerNames[i]);
-                        deletePrinter(printerNames[i]);
+                        success = deletePrinter(printerNames[i]) && success;
                     }
                 }
                 else 

@@ -98,6 +98,7 @@ namespace AddLantaNixListenerService
                 proc.WaitForExit();
 
                 int exitCode = proc.ExitCode;
+                proc.Close();
 
                 EventLog.WriteEntry(sSource, "Executed: " + executable + " Command: " + command + " Exit Code: " + exitCode);
 

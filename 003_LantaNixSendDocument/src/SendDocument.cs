@@ -26,7 +26,14 @@ namespace LantaNixSendDocument
             }
             if (false == EventLogExists)
             {
-                EventLog.CreateEventSource(sSource, sLog);
+                try
+                {
+                    EventLog.CreateEventSource(sSource, sLog);
+                }
+                catch (SecurityException)
+                {
+                    // Without administrator rights the source cannot be created either; the document is still sent.
+                }
             }
         }
         
