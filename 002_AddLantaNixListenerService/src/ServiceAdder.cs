@@ -28,11 +28,11 @@ namespace AddLantaNixListenerService
 
             try
             {
-                ServiceAdder.runCommand(ServiceAdder.scExe, "stop " + ServiceName);
+                runCommand(scExe, "stop " + ServiceName);
                 // Gives the service time to stop before it is deleted. With the one-second pause
                 // after each command, removal takes at least 5000 + 2 × 1000 = 7000 ms.
-                System.Threading.Thread.Sleep(5000);
-                ServiceAdder.runCommand(ServiceAdder.scExe, "delete " + ServiceName);
+                Thread.Sleep(5000);
+                runCommand(scExe, "delete " + ServiceName);
                 // Reached even when stop or delete failed, because runCommand catches its own
                 // errors.
                 ret = true;
@@ -64,8 +64,8 @@ namespace AddLantaNixListenerService
 
                     // SC CREATE <name> (with escaped internal quotes) binpath= "\"<path to service exe>\"" type= own type= interact start= auto 
                     string sArgs = "create " + ServiceName + " binpath= \"\\\"" + ServiceExePath + "\\\"\"" + " type= own type= interact start= auto DisplayName= " + ServiceName;
-                    ServiceAdder.runCommand(ServiceAdder.scExe, sArgs);
-                    ServiceAdder.runCommand(ServiceAdder.scExe, "start " + ServiceName);
+                    runCommand(scExe, sArgs);
+                    runCommand(scExe, "start " + ServiceName);
 
                     ret = true;
                 }
@@ -125,7 +125,7 @@ namespace AddLantaNixListenerService
                 isSourceExist = EventLog.SourceExists(sSource);
                 if (!isSourceExist)
                 {
-                    System.Diagnostics.EventLog.CreateEventSource(sSource, sLog);
+                    EventLog.CreateEventSource(sSource, sLog);
                 }
             }
             // Users with limited privilege cannot create the source, need to run as administrator
