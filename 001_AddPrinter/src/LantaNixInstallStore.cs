@@ -129,7 +129,7 @@ namespace AddPrinter
                     rValue = (string)installerKey.GetValue(KeyName.ToUpper());
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     EventLog.WriteEntry(sSource, "Error Reading registry " + KeyName.ToUpper());
                     return null;

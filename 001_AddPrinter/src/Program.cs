@@ -49,8 +49,7 @@ namespace AddPrinter
         private static bool SetAcl(string destinationDirectory)
         {
             // Users get full control
-            System.Security.AccessControl.FileSystemRights eRight = (System.Security.AccessControl.FileSystemRights)0;
-            eRight = System.Security.AccessControl.FileSystemRights.FullControl;
+            System.Security.AccessControl.FileSystemRights eRight = System.Security.AccessControl.FileSystemRights.FullControl;
 
             System.Security.AccessControl.FileSystemAccessRule newRule =
                 new System.Security.AccessControl.FileSystemAccessRule("Users", eRight,
@@ -64,8 +63,7 @@ namespace AddPrinter
             if (isModified == false)
                 return false;
             // ONLY SUB DIRECTORY INHERIT
-            System.Security.AccessControl.InheritanceFlags iFlag = System.Security.AccessControl.InheritanceFlags.ObjectInherit;
-            iFlag = System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit;
+            System.Security.AccessControl.InheritanceFlags iFlag = System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit;
 
             newRule =
                 new System.Security.AccessControl.FileSystemAccessRule("Users", eRight,
@@ -127,7 +125,7 @@ namespace AddPrinter
             cmdString += "/ia ";
             cmdString += "/f \"" + this.InfPath + "\" ";
             cmdString += "/m \"" + Model + "\" ";
-            return runCommand(runDLL, cmdString); ;
+            return runCommand(runDLL, cmdString);
         }
 
 
@@ -190,7 +188,7 @@ namespace AddPrinter
             {
                 EventLog.WriteEntry(sSource, "Executing: " + executable + " Command: " + command);
 
-                Process pProcess = new System.Diagnostics.Process();
+                Process pProcess = new Process();
                 pProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pProcess.StartInfo.FileName = executable;
                 pProcess.StartInfo.Arguments = command;
@@ -223,7 +221,7 @@ namespace AddPrinter
             {
                 bSource = EventLog.SourceExists(sSource);
             }
-            catch (System.Security.SecurityException se)
+            catch (System.Security.SecurityException)
             {
                 bSource = false;
             }
