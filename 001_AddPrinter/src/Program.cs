@@ -157,8 +157,8 @@ namespace AddPrinter
             string modelName = "";
             try
             {                
-                FileInfo t = new FileInfo(this.InfPath);
-                StreamReader stm = t.OpenText();
+                FileInfo infFile = new FileInfo(this.InfPath);
+                StreamReader stm = infFile.OpenText();
                 String input;
                 while ((input = stm.ReadLine()) != null)
                 {
