@@ -58,8 +58,7 @@ namespace LantaNixSendDocument
             Random r = new Random();
             // Next returns a non-negative value below Int32.MaxValue, passed as decimal text.
             int jobID = r.Next();
-            String job_id_string = "";
-            job_id_string +=jobID;
+            String job_id_string = jobID.ToString();
 
 
             // The capacity of 53 sets the size of the buffer the native call writes the identifier
@@ -68,7 +67,7 @@ namespace LantaNixSendDocument
 
             LantaNixEngineUtility.sendPDFDocumentToWebCRD(   pdf_source_file_path, doc_file_name, number_of_copies, printer_name, job_id_string, uuid);
 
-            Console.Write((string)uuid.ToString());
+            Console.Write(uuid.ToString());
 
 
         }
